@@ -504,13 +504,6 @@ namespace GuiMake
 		 **************************************************************************/
 		public ParArgs SubstituteArgs(ParArgs keys, ParArgs values)
 		{
-			// When there are fewer values than keys the arguments are returned unchanged, with no
-			// substitution.
-			if(keys.Count > values.Count)
-			{
-				return this;
-			}
-		
 			ParArgs newArgs = new ParArgs("()");
 			int index;
 			

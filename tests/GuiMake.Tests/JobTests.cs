@@ -85,9 +85,10 @@ namespace GuiMake.Tests
 			string input =
 				"#define greet(name, place)Hello name from place!#end\n" +
 				"#define wrap(x, y)[#greet(x, y)]#end\n" +
-				"#wrap(Carl, Rome)\n";
+				"#wrap(Carl, Rome)\n" +
+				"#wrap(Carl)\n";
 			
-			Assert.Equal("\n\n[Hello Carl from Rome!]\n", Expand("in.txt", input));
+			Assert.Equal("\n\n[Hello Carl from Rome!]\n[Hello Carl from !]\n", Expand("in.txt", input));
 		}
 		
 		/**************************************************************************
