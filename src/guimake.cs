@@ -23,10 +23,13 @@ namespace GuiMake
 			FileParser parser = new FileParser();
 			parser.Parse(inputFile);
 			
+			// Expanded before the output file is opened, since an import in a macro body may fail.
+			StringBuilder text = parser.GetText();
+			
 			// Output is written as ASCII, so characters outside that range come out replaced.
 			using (StreamWriter writer = new StreamWriter( outputFile, false, Encoding.ASCII))
             {
-                writer.Write(parser.GetText());
+                writer.Write(text);
             }
 		}
 		/**************************************************************************

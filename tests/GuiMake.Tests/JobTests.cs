@@ -121,6 +121,7 @@ namespace GuiMake.Tests
 		[Theory]
 		[InlineData(null, "Usage: guimake <input file> <output file>")]
 		[InlineData("#import lib.txt", "The file 'lib.txt' does not exist.")]
+		[InlineData("#define box(f)[#import f ]#end #box(lib.txt)", "The file 'lib.txt' does not exist.")]
 		[InlineData("#define (a)x#end", "Function def has no name: ")]
 		public void Job5_MistakesPrintWaitAndExit(string input, string message)
 		{
