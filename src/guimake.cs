@@ -197,9 +197,9 @@ namespace GuiMake
 			Parser.ReadNameAndArgs(ref _wholeStr, 0, ref _defStart, ref _name, ref funcArgs);
 			_params = new ParArgs(funcArgs);
 			
-			// Hashtable.Add throws on a duplicate key, so defining the same macro name twice
-			// aborts the run.
-			_funcList.Add(_name, this);
+			// A later definition of the same name, e.g. from a file imported twice, replaces the
+			// earlier one.
+			_funcList[_name] = this;
 		}
 		
 		/**************************************************************************
@@ -265,11 +265,11 @@ namespace GuiMake
 			{
 				if(tok.Type == TokenType.Import)
 				{
-					// In a body, the import target is a parameter name; the matching call argument
-					// supplies the file path.
+					// In a body, an import target that is a parameter name takes the file path from
+					// the matching call argument; any other target is the file path itself.
 					index = _params.Find(((ImportToken)tok).File);
 					FileParser fp = new FileParser();
-					fp.Parse(arguments[index]);
+					fp.Parse(index >= 0 ? arguments[index] : ((ImportToken)tok).File);
 					txt.Append(fp.GetText());
 				}
 				else if (tok.Type == TokenType.Text)
@@ -474,8 +474,9 @@ namespace GuiMake
 				}	
 			}
 			
-			// A list ending in a comma leaves config at 0, so no trailing empty argument is added.
-			if(config > 0)
+			// A list ending in a comma leaves config at 0, so no trailing empty argument is added;
+			// a closed quoted argument (4) was already added at its closing quote.
+			if(config > 0 && config < 4)
 			{
 				//Add the last argument
 				if(config == 1)
@@ -682,7 +683,11 @@ namespace GuiMake
 		{
 			for(int i = 0; i < args.Count; ++i)
 			{
-				if(args[i].Length > 0 &&  txt.IndexOf(args[i], start) == start)
+				// A parameter name counts only as a whole word, not inside a longer name.
+				int after = start + args[i].Length;
+				if(args[i].Length > 0 &&  txt.IndexOf(args[i], start) == start &&
+					(start == 0 || !(Char.IsLetterOrDigit(txt[start-1]) || txt[start-1] == '_')) &&
+					(after >= txt.Length || !(Char.IsLetterOrDigit(txt[after]) || txt[after] == '_')))
 				{
 					end = start + args[i].Length;
 					argIndex = i;
@@ -783,6 +788,13 @@ namespace GuiMake
 					{
 						break;
 					}
+				}
+				else if(i <= 0 && !(Char.IsLetterOrDigit(txt[end]) || txt[end] == '_'))
+				{
+					// Any other character after a name with no list ends the call and stays in the
+					// text, like the ')' above.
+					end = end - 1;
+					break;
 				}
 				end = end + 1;
 			}

@@ -62,18 +62,20 @@ namespace GuiMake.Tests
 		public void Job1_MacrosInOneFile()
 		{
 			string input =
-				"#define greet(name, place)Hello name from place!#end\n" +
+				"#define greet(name, place)Hello name from place, renamed!#end\n" +
 				"#define pair(a, b)<a|b>#end\n" +
 				"#define bang !#end\n" +
 				"#greet( Ann , \"Oslo, Norway\")\n" +
 				"#pair(' x, y ', z)\n" +
 				"#pair(,b)\n" +
-				"#pair(q)\n" +
+				"#pair('q')\n" +
 				"#bang after\n" +
+				"#bang, more\n" +
 				"#nothing here\n";
 			
 			Assert.Equal(
-				"\n\n\nHello Ann from Oslo, Norway!\n< x, y |z>\n<|b>\n<q|>\n!after\n#nothing here\n",
+				"\n\n\nHello Ann from Oslo, Norway, renamed!\n< x, y |z>\n<|b>\n<q|>\n" +
+				"!after\n!, more\n#nothing here\n",
 				Expand("in.txt", input));
 		}
 		
@@ -97,9 +99,9 @@ namespace GuiMake.Tests
 		public void Job3_ImportOutsideBody()
 		{
 			Assert.Equal(
-				"start\n\nlib line\n\nHi Bo\nend\n",
+				"start\n\nlib line\n\n\nlib line\n\nHi Bo\nend\n",
 				Expand(
-					"in.txt", "start\n#import lib.txt\n#hi(Bo)\nend\n",
+					"in.txt", "start\n#import lib.txt\n#import lib.txt\n#hi(Bo)\nend\n",
 					"lib.txt", "#define hi(n)Hi n#end\nlib line\n"));
 		}
 		
@@ -109,9 +111,11 @@ namespace GuiMake.Tests
 		public void Job4_ImportParamInsideBody()
 		{
 			Assert.Equal(
-				"\n[part A ]\n[part B ]\n[part A ]\n",
+				"\n\n[part A ]\n[part B ]\n[part A ]\n<part B >\n",
 				Expand(
-					"in.txt", "#define box(f)[#import f ]#end\n#box(a.txt)\n#box(b.txt)\n#box(a.txt)\n",
+					"in.txt",
+					"#define box(f)[#import f ]#end\n#define note()<#import b.txt >#end\n" +
+					"#box(a.txt)\n#box(b.txt)\n#box(a.txt)\n#note()\n",
 					"a.txt", "part A",
 					"b.txt", "part B"));
 		}
