@@ -357,7 +357,7 @@ namespace GuiMake
 		}
 		
 		/**************************************************************************
-		 * Configs:
+		 * States:
 		 *		0 - looking for an argument
 		 *		1 - reading non-quoted arg
 		 *		2 - in double quoted arg
@@ -374,7 +374,7 @@ namespace GuiMake
 			
 			_argCount = 0;
 			_args = new string[MAX_ARGS];
-			int config = 0;
+			int state = 0;
 			string parsedArg = "";
 			char ch;
 			
@@ -384,7 +384,7 @@ namespace GuiMake
 			{
 				ch = txt[i];
 				
-				switch(config)
+				switch(state)
 				{
 					case 0:
 					{
@@ -405,18 +405,18 @@ namespace GuiMake
 						}
 						else if(ch == '"')
 						{
-							config = 2;
+							state = 2;
 							continue;
 						}
 						else if(ch == '\'')
 						{
-							config = 3;
+							state = 3;
 							continue;
 						}
 						else
 						{
 							parsedArg += ch;
-						 	config = 1;
+						 	state = 1;
 						 	continue;
 						}
 					}
@@ -425,7 +425,7 @@ namespace GuiMake
 						if(ch == ',')
 						{
 							AddArg(parsedArg.Trim());
-							config = 0;
+							state = 0;
 						}
 						else
 						{
@@ -438,7 +438,7 @@ namespace GuiMake
 						if(ch == '"')
 						{
 							AddArg(parsedArg);
-							config = 4;
+							state = 4;
 						}
 						else
 						{
@@ -451,7 +451,7 @@ namespace GuiMake
 						if(ch == '\'')
 						{
 							AddArg(parsedArg);
-							config = 4;
+							state = 4;
 						}
 						else
 						{
@@ -467,19 +467,19 @@ namespace GuiMake
 						
 						if(ch == ',')
 						{
-							config = 0;
+							state = 0;
 						}
 						break;
 					}
 				}	
 			}
 			
-			// A list ending in a comma leaves config at 0, so no trailing empty argument is added;
+			// A list ending in a comma leaves state at 0, so no trailing empty argument is added;
 			// a closed quoted argument (4) was already added at its closing quote.
-			if(config > 0 && config < 4)
+			if(state > 0 && state < 4)
 			{
 				//Add the last argument
-				if(config == 1)
+				if(state == 1)
 				{
 					parsedArg = parsedArg.Trim();
 				}
@@ -755,7 +755,7 @@ namespace GuiMake
 				return false;
 			}
 			
-			int i = 0;
+			int parenCount = 0;
 			start++;
 			end = start;
 			
@@ -766,30 +766,30 @@ namespace GuiMake
 			{
 				// Whitespace outside parentheses ends the call, so "#name rest" stops after
 				// "name".
-				if(i <= 0 && Char.IsWhiteSpace(txt[end]))
+				if(parenCount <= 0 && Char.IsWhiteSpace(txt[end]))
 				{
 					break;
 				}
 				else if(txt[end] == '(')
 				{
-					++i;
+					++parenCount;
 				}
 				else if(txt[end] == ')')
 				{
 					// A ')' with no open '(' belongs to an enclosing construct, so end is stepped
 					// back to leave it out of this call.
-					if(i <= 0)
+					if(parenCount <= 0)
 					{
 						end = end - 1;
 						break;
 					}
-					i--;
-					if(i <= 0)
+					parenCount--;
+					if(parenCount <= 0)
 					{
 						break;
 					}
 				}
-				else if(i <= 0 && !(Char.IsLetterOrDigit(txt[end]) || txt[end] == '_'))
+				else if(parenCount <= 0 && !(Char.IsLetterOrDigit(txt[end]) || txt[end] == '_'))
 				{
 					// Any other character after a name with no list ends the call and stays in the
 					// text, like the ')' above.
@@ -828,7 +828,7 @@ namespace GuiMake
 		private static bool ReadText(ref string txt, int start, ref int end, 
 						ParArgs args)
 		{
-			int intVal = 0;
+			int tokenEnd = 0;
 			end = start;
 			int argIndex = 0;
 			
@@ -836,10 +836,10 @@ namespace GuiMake
 			{			
 				// Text runs up to the next position where any other token kind would start, so
 				// each text token is the longest stretch of plain characters.
-				if(	(args != null && ReadArg(ref txt, end, ref intVal, args, ref argIndex)) ||
-						ReadFuncDef(ref txt, end, ref intVal) 	||
-						ReadImport(ref txt, end, ref intVal)	||
-						ReadFuncCall(ref txt, end, ref intVal) )
+				if(	(args != null && ReadArg(ref txt, end, ref tokenEnd, args, ref argIndex)) ||
+						ReadFuncDef(ref txt, end, ref tokenEnd) 	||
+						ReadImport(ref txt, end, ref tokenEnd)	||
+						ReadFuncCall(ref txt, end, ref tokenEnd) )
 				{
 					break;
 				}
