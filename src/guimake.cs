@@ -90,7 +90,6 @@ namespace GuiMake
 		 **************************************************************************/
 		public Token Parse(string file)
 		{
-			Token first;
 			string wholeText;
 			
 			if (!File.Exists(file))
@@ -103,10 +102,9 @@ namespace GuiMake
                 wholeText = reader.ReadToEnd();
             }
             
-            first = ParseText(ref wholeText);
-            firstToken = first;
+            firstToken = ParseText(ref wholeText);
         
-            return first;
+            return firstToken;
 		}
 
 		/**************************************************************************
