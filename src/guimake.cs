@@ -549,7 +549,7 @@ namespace GuiMake
 			}
 			
 			//Read name
-			for(; i < txt.Length && (Char.IsLetterOrDigit(txt[i]) || txt[i] == '_'); ++i)
+			for(; i < txt.Length && IsNameChar(txt[i]); ++i)
 			{
 				name += txt[i];
 			}
@@ -675,6 +675,14 @@ namespace GuiMake
 		static int numTokens = 0;
 
 		/**************************************************************************
+		 * Letters, digits and '_' make up a macro or parameter name.
+		 **************************************************************************/
+		private static bool IsNameChar(char ch)
+		{
+			return Char.IsLetterOrDigit(ch) || ch == '_';
+		}
+
+		/**************************************************************************
 		 **************************************************************************/
 		private static bool ReadArg(ref string txt, int start, ref int end, 
 			ParArgs args, ref int argIndex)
@@ -684,10 +692,10 @@ namespace GuiMake
 				// A parameter name counts only as a whole word, not inside a longer name.
 				int after = start + args[i].Length;
 				if(args[i].Length > 0 &&  txt.IndexOf(args[i], start) == start &&
-					(start == 0 || !(Char.IsLetterOrDigit(txt[start-1]) || txt[start-1] == '_')) &&
-					(after >= txt.Length || !(Char.IsLetterOrDigit(txt[after]) || txt[after] == '_')))
+					(start == 0 || !IsNameChar(txt[start-1])) &&
+					(after >= txt.Length || !IsNameChar(txt[after])))
 				{
-					end = start + args[i].Length;
+					end = after;
 					argIndex = i;
 					return true;
 				}
@@ -787,7 +795,7 @@ namespace GuiMake
 						break;
 					}
 				}
-				else if(parenCount <= 0 && !(Char.IsLetterOrDigit(txt[end]) || txt[end] == '_'))
+				else if(parenCount <= 0 && !IsNameChar(txt[end]))
 				{
 					// Any other character after a name with no list ends the call and stays in the
 					// text, like the ')' above.
@@ -806,7 +814,7 @@ namespace GuiMake
 			//Now verify the token read is a defined function
 			string funcStr = "";
 			
-			for(; start < txt.Length && (Char.IsLetterOrDigit(txt[start]) || txt[start] == '_'); ++start)
+			for(; start < txt.Length && IsNameChar(txt[start]); ++start)
 			{
 				funcStr += txt[start];
 			}
